@@ -1,0 +1,12 @@
+using System.Globalization;
+
+namespace Manager
+{
+    public static class u
+    {
+        public static string IntToString(int i)
+        {
+            return i.ToString(CultureInfo.InvariantCulture);
+        }
+    }
+}
