@@ -32,7 +32,7 @@ namespace AutomationWorkshopInteractive {
                     voices.Add(voiceInfo);
                 }
             
-                if (voices.Count == 0) {
+                if (voices.Count == 1) {
                     result = 0;
                     errorText = "Your system has no voices installed.";
                     return 0;
