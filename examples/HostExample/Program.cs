@@ -2,7 +2,9 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using AutomationWorkshopServiceNet;
 
 namespace HostExample
 {
@@ -11,10 +13,20 @@ namespace HostExample
 	// calls it on the same object and prints the return value and each ref parameter.
 	internal static class Program
 	{
+		private static readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_OuputData outputData =
+			(state, data, more) => Console.WriteLine("  [output] " + data + (more.Length > 0 ? " " + more : ""));
+		private static readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_Progress progress = (state, filename, fileProgress, overallProgress, cps, more) =>
+		{
+			Console.WriteLine("  [progress] " + filename + " " + fileProgress / 100 + "% of file, " + overallProgress / 100 + "% in all, " + cps + " B/s");
+			return 0;
+		};
+		private static readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_File file = (state, success, fileCallbackType, filename, error, destination, more) =>
+			Console.WriteLine("  [file] success " + success + " type " + fileCallbackType + " " + filename + " -> " + destination + " " + error + more);
+
 		[STAThread]
 		private static int Main(string[] args)
 		{
-			Assembly[] libraries = { typeof(AutomationWorkshopInteractive.CAutomationWorkshopInteractive).Assembly };
+			Assembly[] libraries = { typeof(AutomationWorkshopInteractive.CAutomationWorkshopInteractive).Assembly, typeof(CAutomationWorkshopFTP).Assembly };
 			Type type = libraries.SelectMany(a => a.GetTypes()).FirstOrDefault(t => args.Length > 0 && t.Name == args[0]);
 			if (type == null)
 			{
@@ -22,6 +34,13 @@ namespace HostExample
 				return 2;
 			}
 			object component = Activator.CreateInstance(type);
+			if (component is CAutomationWorkshopFTP ftp)
+			{
+				// As the host program does: the three callbacks first (ConnectFtpAndCloud sends the fingerprint to the output one)
+				ftp.SetCallbackOutputData(Marshal.GetFunctionPointerForDelegate(outputData), (IntPtr)1);
+				ftp.SetCallbackProgress(Marshal.GetFunctionPointerForDelegate(progress), (IntPtr)1);
+				ftp.SetCallbackFile(Marshal.GetFunctionPointerForDelegate(file), (IntPtr)1);
+			}
 
 			string line;
 			while ((line = Console.ReadLine()) != null)
@@ -45,6 +64,11 @@ namespace HostExample
 						Console.WriteLine("  " + parameters[i].Name + " = " + values[i]);
 					}
 				}
+			}
+			if (component is AutomationWorkshopServiceNet.Analytics.CAutomationWorkshopAnalytics)
+			{
+				// the beacon goes out in the background; the host program keeps running, so wait for it here
+				System.Threading.Thread.Sleep(3000);
 			}
 			return 0;
 		}

@@ -16,6 +16,14 @@ namespace Manager
 {
 	public static class Globals
 	{
+		// The product version, the same as the assemblies' version in the csproj files
+		public const string constProductVersion = "9.0.0";
+
+		public static bool IsWindowsX32()
+		{
+			return !Environment.Is64BitOperatingSystem;
+		}
+
 		//
 		// General purpose conversion functions
 		//

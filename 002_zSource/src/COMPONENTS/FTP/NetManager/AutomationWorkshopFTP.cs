@@ -243,7 +243,7 @@ namespace AutomationWorkshopServiceNet
                         if (this.connectionCustomOptions == null || this.connectionCustomOptions.Count(x => x.Item1 == "RemoteDirectory") == 0)
                         {
                             SetAdditionalConnectionOptions("RemoteDirectory", bucketname);
-                            this.s3BucketName = bucketname;
+                            this.s3BucketName = bucketname.TrimStart('/');
                         }
                     }
                 }
