@@ -36,6 +36,7 @@ namespace System.Speech.Synthesis
 	{
 		private string voice;
 		private string waveFile;
+		private ReadOnlyCollection<InstalledVoice> installedVoices;
 
 		public int Volume { get; set; } = 100;
 
@@ -43,6 +44,10 @@ namespace System.Speech.Synthesis
 
 		public ReadOnlyCollection<InstalledVoice> GetInstalledVoices()
 		{
+			if (installedVoices != null)
+			{
+				return installedVoices;
+			}
 			// espeak-ng --voices: "Pty Language Age/Gender VoiceName File Other Languages", the most preferred first
 			var voices = new List<Tuple<int, string>>();
 			Process p = Start("--voices", false);
@@ -57,7 +62,8 @@ namespace System.Speech.Synthesis
 				}
 			}
 			p.WaitForExit();
-			return voices.OrderBy(v => v.Item1).Select(v => new InstalledVoice(new VoiceInfo(v.Item2))).ToList().AsReadOnly();
+			installedVoices = voices.OrderBy(v => v.Item1).Select(v => new InstalledVoice(new VoiceInfo(v.Item2))).ToList().AsReadOnly();
+			return installedVoices;
 		}
 
 		public void SelectVoice(string name)
