@@ -28,6 +28,12 @@ namespace AutomationWorkshopInteractive {
             base.OnLoad(e);
         }
 
+        protected override void OnShown(EventArgs e) {
+            base.OnShown(e);
+            input.SelectAll();
+            input.Focus();
+        }
+
         protected override void OnFormClosed(FormClosedEventArgs e) {
             if (DialogResult == DialogResult.OK) {
                 value = input.Text;

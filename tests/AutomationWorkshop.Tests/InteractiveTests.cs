@@ -84,7 +84,7 @@ namespace AutomationWorkshop.Tests
 			using (OnDialog(f =>
 			{
 				Assert.Equal("start", InputBox(f).Text);
-				InputBox(f).Text = "typed";
+				f.ActiveControl.Text = "typed";
 				((Button)f.AcceptButton).PerformClick();
 			}))
 			{
