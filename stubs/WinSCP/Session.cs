@@ -95,6 +95,11 @@ namespace WinSCP
 			return Info(local, Path.GetFileName(local));
 		}
 
+		public bool FileExists(string path)
+		{
+			return File.Exists(Local(path)) || Directory.Exists(Local(path));
+		}
+
 		public RemoteDirectoryInfo ListDirectory(string path)
 		{
 			string local = Local(path);

@@ -112,8 +112,11 @@ namespace AutomationWorkshop.Tests
 			var c = new CAutomationWorkshopCompression();
 			Assert.Equal(2, Compress(c, one, "", archive, Zip));
 			Assert.Equal(1, Compress(c, two, "sub", archive, Zip));
+			// a path in the archive that is not the file's own folder: updated in place
+			Assert.Equal(1, Compress(c, one, "docs", archive, Zip));
+			Assert.Equal(1, Compress(c, one, "docs", archive, Zip));
 			long count;
-			Assert.Equal("one.txt|sub\\two.txt", Info(archive, Zip, out count));
+			Assert.Equal("one.txt|sub\\two.txt|docs\\one.txt", Info(archive, Zip, out count));
 		}
 
 		[Fact]
@@ -132,6 +135,8 @@ namespace AutomationWorkshop.Tests
 		[Theory]
 		[InlineData(Zip, "a.zip")]
 		[InlineData(Tar, "a.tar")]
+		[InlineData(Gz, "one.txt.gz")]
+		[InlineData(Bz2, "one.txt.bz2")]
 		public void ExistingFileIsSkippedUnlessReplacing(int type, string name)
 		{
 			string archive = Path.Combine(folder, name);

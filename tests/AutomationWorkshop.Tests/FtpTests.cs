@@ -94,6 +94,12 @@ namespace AutomationWorkshop.Tests
 			Assert.Equal("-rw-r-----", permissions);
 			Assert.Equal(1, size);
 
+			// without overwrite an existing remote file stays
+			File.WriteAllText(Path.Combine(local, "up", "a.txt"), "changed");
+			ftp.UploadFiles(ref result, ref errorText, Path.Combine(local, "up", "a.txt"), "/dir/up/", false, false, 0, 2, false, true, false, "");
+			Ok();
+			Assert.Equal("a", File.ReadAllText(Served("dir/up/a.txt")));
+
 			ftp.UploadFiles(ref result, ref errorText, Path.Combine(local, "up", "*.txt"), "/masked/", true, false, 0, 2, true, false, false, "");
 			Ok();
 			Assert.True(File.Exists(Served("masked/a.txt")));
@@ -143,6 +149,11 @@ namespace AutomationWorkshop.Tests
 			Assert.Equal("b.log\ninner\nrenamed.txt", std);
 			Assert.Equal("oops", err);
 			Assert.Equal(3, exitCode);
+
+			// without overwrite an existing local file stays
+			ftp.DownloadFiles(ref result, ref errorText, Path.Combine(local, "up", "b.log"), "/up/renamed.txt", false, false, 0, 2, false, true);
+			Ok();
+			Assert.Equal("b", File.ReadAllText(Path.Combine(local, "up", "b.log")));
 
 			ftp.RemoveRemoteFile(ref result, ref errorText, "/up/*.log");
 			Ok();

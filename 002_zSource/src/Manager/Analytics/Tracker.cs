@@ -126,7 +126,7 @@ namespace Manager.Analytics
         {
             try
             {
-                (result.AsyncState as HttpWebRequest).EndGetResponse(result);
+                (result.AsyncState as HttpWebRequest).EndGetResponse(result).Close();
             }
             catch (Exception ex)
             {

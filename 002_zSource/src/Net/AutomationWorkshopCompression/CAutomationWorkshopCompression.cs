@@ -248,16 +248,12 @@ namespace AutomationWorkshopServiceNet
 							{
 								namePos++;
 							}
-							if (splitInZip[i].Length > 0)
-							{
-								namePos -= splitInZip[i].Length;
-								namePos--;
-							}
 							if (namePos >= splitToZip[i].Length)
 							{
 								namePos = splitToZip[i].Length;
 							}
-							string nameOnly = splitToZip[i].Substring(namePos);
+							// the entry's name: its path in the archive, then the file's name
+							string nameOnly = Path.Combine(splitInZip[i], splitToZip[i].Substring(namePos));
 							if (zip[nameOnly] == null)
 							{
 								zip.AddFile(splitToZip[i], splitInZip[i]);
@@ -376,7 +372,7 @@ namespace AutomationWorkshopServiceNet
 
 						useFolderStructure = useFolderStructure_p;
 
-						if (!zipIter.MoveNext() && filesRemaining != 1)
+						if (!zipIter.MoveNext() && filesRemaining != 0)
 						{
 							result = Globals.intError;
 							errorText = ErrorInvalidZipFile;
@@ -519,6 +515,13 @@ namespace AutomationWorkshopServiceNet
 						return extrR;
 					case ArchiveType.Gz:
 					case ArchiveType.Bz2:
+						if (File.Exists(errorText = destinationFolder + gzOrBz2Filename) && !this.replaceExistingFiles)
+						{
+							// check file existence
+							isFolder = false;
+							skipped = true;
+							return 0;
+						}
 						using (FileStream inFile = File.OpenRead(archiveFilename))
 						{
 							using (Stream stream = archiveType == ArchiveType.Gz ? (Stream)new GZipStream(inFile, CompressionMode.Decompress, false) : (Stream)new BZip2InputStream(inFile))
@@ -739,6 +742,12 @@ namespace AutomationWorkshopServiceNet
 					this.tarFile.Dispose();
 				}
 				this.tarFile = null;
+
+				if (this.tarStorage != null && this.tarStorage.OwnsArchive)
+				{
+					this.tarStorage.Archive.Dispose();
+				}
+				this.tarStorage = null;
 
 				if (this.zipFile != null)
 				{

@@ -212,6 +212,11 @@ namespace Ionic
 			path = Path.Combine(storage.Destination, entry.Name.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar));
 			if (!skipped)
 			{
+				string root = Path.GetFullPath(storage.Destination.Length == 0 ? "." : storage.Destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+				if (!(Path.GetFullPath(path) + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+				{
+					throw new IOException("Invalid file name \"" + entry.Name + "\" in archive.");
+				}
 				if (entry.IsDirectory)
 				{
 					Directory.CreateDirectory(path);

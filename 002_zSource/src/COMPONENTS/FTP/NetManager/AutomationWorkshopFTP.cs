@@ -740,13 +740,17 @@ namespace AutomationWorkshopServiceNet
                 if (this.cloudSession == null)
                     throw new Exception(CAutomationWorkshopFTP.ConnectionNotFoundError);
 
+                string target = FixS3PathNaming(remoteFile.EndsWith("/") ? remoteFile + Path.GetFileName(localFile) : remoteFile);
+                if (!overwrite && File.Exists(localFile) && cloudSession.FileExists(target) && !cloudSession.GetFileInfo(target).IsDirectory)
+                    return 777;
+
                 WinSCP.FilePermissions filePerms = null;
 
                     
                 if (setPermissions)
                 {
-                    int intValue = Convert.ToInt32(permissionsOctal.TrimStart('0'));
-                    filePerms = new WinSCP.FilePermissions { Octal = intValue.ToString() };
+                    int intValue = Convert.ToInt32(permissionsOctal.TrimStart('0').PadLeft(1, '0'));
+                    filePerms = new WinSCP.FilePermissions { Octal = intValue.ToString("000") };
                 }
                 
                 var transferModeWinScp = BririlixTransferModeToWinScpMode(transferMode);
@@ -811,6 +815,10 @@ namespace AutomationWorkshopServiceNet
             {
                 if (this.cloudSession == null)
                     throw new Exception(CAutomationWorkshopFTP.ConnectionNotFoundError);
+
+                string target = localFile.EndsWith("\\") || localFile.EndsWith("/") ? Path.Combine(localFile, remoteFile.Substring(remoteFile.LastIndexOf('/') + 1)) : localFile;
+                if (!overwrite && File.Exists(target))
+                    return 777;
 
                 var transferModeWinScp = BririlixTransferModeToWinScpMode(transferMode);
                 var transferOptions = TrasnferOptionsForUploadAndDownload(limitSpeed,
@@ -1061,7 +1069,7 @@ namespace AutomationWorkshopServiceNet
                 string removedMarker = "{4120787C-44AD-4262-A04A-6F4B73E0F569}";
                 foreach (WinSCP.RemovalEventArgs rea in ror.Removals)
                 {
-                    this.ReportFileTransferred((int)1, FileCallbackType.FileErrorOrSuccess, rea.FileName, "", removedMarker, "");
+                    this.ReportFileTransferred(rea.Error == null ? 1 : 0, FileCallbackType.FileErrorOrSuccess, rea.FileName, rea.Error == null ? "" : rea.Error.Message, removedMarker, "");
                 }
             }
             catch (TimeoutException e)

@@ -50,6 +50,13 @@ namespace AutomationWorkshopServiceNet
                 {
                     result = 0;
                     errorText = e.Message;
+                    // the session may be gone already: release what is left of it
+                    try
+                    {
+                        this.cloudSession.Dispose();
+                    }
+                    catch (Exception) { }
+                    this.cloudSession = null;
                 }
             }
             return 777;
