@@ -20,12 +20,13 @@ namespace AutomationWorkshopInteractive {
             errorText = "";
             
             bool returnDefaultValue = true;
+            SpeechSynthesizer ss = null;
             
             try {
 
                 List<VoiceInfo> voices = new List<VoiceInfo>();
                 voices.Add(null);
-                SpeechSynthesizer ss = new SpeechSynthesizer();
+                ss = new SpeechSynthesizer();
                 
                 foreach (var v in ss.GetInstalledVoices()) {
                     VoiceInfo voiceInfo = v.VoiceInfo;
@@ -81,7 +82,10 @@ namespace AutomationWorkshopInteractive {
                 }
             
                 if(background) {
+                    // released when the speech ends
+                    ss.SpeakCompleted += (sender, e) => ((SpeechSynthesizer)sender).Dispose();
                     ss.SpeakAsync(text);
+                    ss = null;
                 }
                 else {
                     ss.Speak(text);
@@ -96,6 +100,11 @@ namespace AutomationWorkshopInteractive {
                 result = 0;
                 errorText = e.Message;
                 return 777;
+            }
+            finally {
+                if (ss != null) {
+                    ss.Dispose();
+                }
             }
             
             return 1;

@@ -32,11 +32,20 @@ namespace System.Speech.Synthesis
 	{
 	}
 
-	public sealed class SpeechSynthesizer
+	public class SpeakCompletedEventArgs : EventArgs
+	{
+		internal SpeakCompletedEventArgs()
+		{
+		}
+	}
+
+	public sealed class SpeechSynthesizer : IDisposable
 	{
 		private string voice;
 		private string waveFile;
 		private ReadOnlyCollection<InstalledVoice> installedVoices;
+
+		public event EventHandler<SpeakCompletedEventArgs> SpeakCompleted;
 
 		public int Volume { get; set; } = 100;
 
@@ -87,8 +96,15 @@ namespace System.Speech.Synthesis
 
 		public Prompt SpeakAsync(string textToSpeak)
 		{
-			Say(textToSpeak);
+			Process p = Say(textToSpeak);
+			p.EnableRaisingEvents = true;
+			p.Exited += (sender, e) => SpeakCompleted?.Invoke(this, new SpeakCompletedEventArgs());
 			return new Prompt();
+		}
+
+		public void Dispose()
+		{
+			installedVoices = null;
 		}
 
 		private Process Say(string text)

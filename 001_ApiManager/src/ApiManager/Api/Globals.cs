@@ -219,7 +219,7 @@ namespace Manager
 			switch (num % 10)
 			{
 				case 1:
-					if (!italic) return "st";
+					if (!italic) return "\u2009st";
 					return "𝘴𝘵";
 
 				case 2:
