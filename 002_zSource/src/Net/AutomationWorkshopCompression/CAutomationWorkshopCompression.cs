@@ -671,7 +671,7 @@ namespace AutomationWorkshopServiceNet
 		}
 
 
-		private static bool IsInsideFolder(string folder, string relativeName)
+		internal static bool IsInsideFolder(string folder, string relativeName)
 		{
 			string basePath = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
 			if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))

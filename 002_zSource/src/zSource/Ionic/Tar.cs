@@ -212,8 +212,7 @@ namespace Ionic
 			path = Path.Combine(storage.Destination, entry.Name.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar));
 			if (!skipped)
 			{
-				string root = Path.GetFullPath(storage.Destination.Length == 0 ? "." : storage.Destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-				if (!(Path.GetFullPath(path) + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+				if (!AutomationWorkshopServiceNet.CAutomationWorkshopCompression.IsInsideFolder(storage.Destination, entry.Name))
 				{
 					throw new IOException("Invalid file name \"" + entry.Name + "\" in archive.");
 				}
