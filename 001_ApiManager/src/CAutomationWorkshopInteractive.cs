@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Speech.Synthesis;
-using System.Speech.Recognition;
 
 namespace AutomationWorkshopInteractive {
     [ClassInterface(ClassInterfaceType.None)]
@@ -16,7 +15,7 @@ namespace AutomationWorkshopInteractive {
         }
         
         public int TextToSpeech(ref int result, ref string errorText, string text, string voice, bool background, int rate, int volume) {
-            result = 1;
+            result = Globals.intSuccess;
             errorText = "";
             
             bool returnDefaultValue = true;
@@ -29,12 +28,11 @@ namespace AutomationWorkshopInteractive {
                 ss = new SpeechSynthesizer();
                 
                 foreach (var v in ss.GetInstalledVoices()) {
-                    VoiceInfo voiceInfo = v.VoiceInfo;
-                    voices.Add(voiceInfo);
+                    voices.Add(v.VoiceInfo);
                 }
             
                 if (voices.Count == 1) {
-                    result = 0;
+                    result = Globals.intError;
                     errorText = "Your system has no voices installed.";
                     return 0;
                 }
@@ -97,7 +95,7 @@ namespace AutomationWorkshopInteractive {
                 
             }
             catch (Exception e) {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
                 return 777;
             }
@@ -111,7 +109,7 @@ namespace AutomationWorkshopInteractive {
         }
         
         public int DialogShowMessage(ref int result, ref string errorText, string title, string message, int defaultButton, bool continueAutomatically, long continueAfter, int icon, bool alwaysOnTop, int textAlignment, int layoutHeight) {
-            result = 1;
+            result = Globals.intSuccess;
             errorText = "";
             
             try {
@@ -135,7 +133,7 @@ namespace AutomationWorkshopInteractive {
                 }
             }
             catch (Exception e) {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;                
                 return Globals.DialogResultToInt();
             }
@@ -156,14 +154,14 @@ namespace AutomationWorkshopInteractive {
             double multiplyPercent = (maximumWindowInPercent / 100.0D);
 
             Rectangle workingArea = Screen.FromControl(dialog).WorkingArea;
-            int ralatedHeightSize = (int)(((workingArea.Height * multiplyPercent) - dialog.Size.Height) / 13.0D);
-            if (ralatedHeightSize < 6) {
-                ralatedHeightSize = 6;
+            int addedLines = (int)(((workingArea.Height * multiplyPercent) - dialog.Size.Height) / 13.0D);
+            if (addedLines < 6) {
+                addedLines = 6;
             }
 
-            int summHeightSize = ralatedHeightSize * 13;
+            int addedHeight = addedLines * 13;
 
-            Size newSize = new Size(dialog.Size.Width, dialog.Size.Height + summHeightSize);
+            Size newSize = new Size(dialog.Size.Width, dialog.Size.Height + addedHeight);
             int leftTopCornerHeight = (workingArea.Height - newSize.Height) / 2;
 
             Point newLocation = new Point(dialog.Location.X, workingArea.Y + leftTopCornerHeight + 4);
@@ -172,7 +170,7 @@ namespace AutomationWorkshopInteractive {
         }
 
         public int DialogQuestion(ref int result, ref string errorText, string title, string message, int defaultButton, bool continueAutomatically, long continueAfter, int icon, bool alwaysOnTop) {
-            result = 1;
+            result = Globals.intSuccess;
             errorText = "";
             
             try {
@@ -189,14 +187,14 @@ namespace AutomationWorkshopInteractive {
                 }
             }
             catch(Exception e) {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;                
                 return Globals.DialogResultToInt();
             }
         }
         
         public int DialogInput(ref int result, ref string errorText, string title, string message, int defaultButton, bool continueAutomatically, long continueAfter, int icon, bool alwaysOnTop, bool password, bool multiline, ref string value) {
-            result = 1;
+            result = Globals.intSuccess;
             errorText = "";
             
             try {
@@ -217,14 +215,14 @@ namespace AutomationWorkshopInteractive {
                 }
             }
             catch (Exception e) {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;   
                 return Globals.DialogResultToInt();
             }
         }
         
         public int DialogOpenFile(ref int result, ref string errorText, string title, string initialFolder, string defaultFilename, bool alwaysOnTop, string fileMask, ref string value) {
-            result = 1;
+            result = Globals.intSuccess;
             errorText = "";
             
             try {
@@ -239,7 +237,7 @@ namespace AutomationWorkshopInteractive {
                 }    		
             }
             catch (Exception e) {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;   
                 return Globals.DialogResultToInt();
             }
@@ -279,7 +277,7 @@ namespace AutomationWorkshopInteractive {
  
 
         public int DialogSaveFile(ref int result, ref string errorText, string title, string initialFolder, string defaultFilename, bool alwaysOnTop, string fileMask, ref string value) {
-            result = 1;
+            result = Globals.intSuccess;
             errorText = "";
 			
             try {
@@ -297,14 +295,14 @@ namespace AutomationWorkshopInteractive {
                 }    		
             }
             catch (Exception e) {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;     
                 return Globals.DialogResultToInt();
             }
         }
         
         public int DialogSelectFolder(ref int result, ref string errorText, string title, string message, string initialFolder, bool alwaysOnTop, ref string value) {
-            result = 1;
+            result = Globals.intSuccess;
             errorText = "";
             
             try {
@@ -329,7 +327,7 @@ namespace AutomationWorkshopInteractive {
                 }
             }
             catch (Exception e) {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;     
                 return Globals.DialogResultToInt();
             }
