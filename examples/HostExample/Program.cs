@@ -13,7 +13,7 @@ namespace HostExample
 	// calls it on the same object and prints the return value and each ref parameter.
 	internal static class Program
 	{
-		private static readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_OuputData outputData =
+		private static readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_OutputData outputData =
 			(state, data, more) => Console.WriteLine("  [output] " + data + (more.Length > 0 ? " " + more : ""));
 		private static readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_Progress progress = (state, filename, fileProgress, overallProgress, cps, more) =>
 		{

@@ -18,7 +18,7 @@ namespace AutomationWorkshop.Tests
 		private readonly List<string> output = new List<string>();
 		private readonly List<string> files = new List<string>();
 		private readonly List<string> progress = new List<string>();
-		private readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_OuputData outputCallback;
+		private readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_OutputData outputCallback;
 		private readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_Progress progressCallback;
 		private readonly CAutomationWorkshopFTP.CppCallbackFromWINSCP_File fileCallback;
 		private int result;

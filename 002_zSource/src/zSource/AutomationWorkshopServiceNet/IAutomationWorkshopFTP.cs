@@ -22,7 +22,7 @@ namespace AutomationWorkshopServiceNet
             bool preserveDate, bool setPermissions, string permissionsOctal);
 
         int DownloadFiles(ref int result, ref string errorText,
-            string localFile, string remoteFile, bool deleteAfterUpload,
+            string localFile, string remoteFile, bool deleteAfterDownload,
             bool limitSpeed, int speedLimitKB, int transferMode, bool overwrite,
             bool preserveDate);
 

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using System.Drawing.Printing;
 using System.Net;
-using System.Security;
 using System.IO;
 
 namespace AutomationWorkshopServiceNet
@@ -56,10 +53,10 @@ namespace AutomationWorkshopServiceNet
 
         public void ClearCallbacks()
         {
-            this.callbackOutputData = (IntPtr)0;
-            this.callbackProgress = (IntPtr)0;
-            this.callbackFile = (IntPtr)0;
-            this.pTaskStateForCallback = (IntPtr)0;
+            this.callbackOutputData = IntPtr.Zero;
+            this.callbackProgress = IntPtr.Zero;
+            this.callbackFile = IntPtr.Zero;
+            this.pTaskStateForCallback = IntPtr.Zero;
         }
 
         public void SetCallbackOutputData(IntPtr callback, IntPtr pThis)
@@ -162,7 +159,7 @@ namespace AutomationWorkshopServiceNet
             {
                 if (this.cloudSession == null)
                     throw new Exception(CAutomationWorkshopFTP.ConnectionNotFoundError);
-                var r = this.cloudSession.GetFileInfo(path);
+                this.cloudSession.GetFileInfo(path);
             }
             catch (Exception)
             {
@@ -217,16 +214,16 @@ namespace AutomationWorkshopServiceNet
             this.connectionDropped = false;
             this.connectionTimeout = false;
 
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
-                var hn = "";
+                var rootPath = "";
                 if (protocol == (int)Protocol.WebDAVPlain || protocol == (int)Protocol.WebDAVSSL)
                 {
                     if (hostname.Contains("/") && !hostname.StartsWith("\""))
                     {
                         int pos = hostname.IndexOf("/");
-                        hn = hostname.Substring(pos);
+                        rootPath = hostname.Substring(pos);
                         hostname = hostname.Substring(0, pos);
                     }
                 }
@@ -250,10 +247,10 @@ namespace AutomationWorkshopServiceNet
 
                 if (protocol == (int)Protocol.FTPSImplicit || protocol == (int)Protocol.FTPSExplicit || protocol == (int)Protocol.WebDAVSSL)
                 {
-                    bool ssl3 = this.connectionCustomOptions != null ? this.connectionCustomOptions.Count(x => x.Item1 == "MinTlsVersion") > 0 : false;
-                    bool ssl4 = this.connectionCustomOptions != null ? this.connectionCustomOptions.Count(x => x.Item1 == "MaxTlsVersion") > 0 : false;
+                    bool minTlsVersionSet = this.connectionCustomOptions != null ? this.connectionCustomOptions.Count(x => x.Item1 == "MinTlsVersion") > 0 : false;
+                    bool maxTlsVersionSet = this.connectionCustomOptions != null ? this.connectionCustomOptions.Count(x => x.Item1 == "MaxTlsVersion") > 0 : false;
 
-                    if (!ssl3 && !ssl4)
+                    if (!minTlsVersionSet && !maxTlsVersionSet)
                     {
                         SetAdditionalConnectionOptions("MinTlsVersion", "10");
                         SetAdditionalConnectionOptions("MaxTlsVersion", "13");
@@ -324,8 +321,8 @@ namespace AutomationWorkshopServiceNet
                     HostName = hostname
                 };
 
-                if (hn.Length > 0)
-                    so.RootPath = hn;
+                if (rootPath.Length > 0)
+                    so.RootPath = rootPath;
 
                 if (usePassword)
                 {
@@ -535,7 +532,7 @@ namespace AutomationWorkshopServiceNet
                 }
                 catch (Exception e)
                 {
-                    result = 0;
+                    result = Globals.intError;
                     errorText = "Invalid custom options. " + e.Message;
                     return 777;
                 }
@@ -600,7 +597,7 @@ namespace AutomationWorkshopServiceNet
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
                 EmergencyLog(e.ToString());
             }
@@ -698,7 +695,7 @@ namespace AutomationWorkshopServiceNet
             }
         }
 
-        private static WinSCP.TransferOptions TrasnferOptionsForUploadAndDownload(
+        private static WinSCP.TransferOptions TransferOptionsForUploadAndDownload(
             bool limitSpeed,
             int speedLimitKB,
             bool preserveDate,
@@ -734,7 +731,7 @@ namespace AutomationWorkshopServiceNet
             bool setPermissions,
             string permissionsOctal)
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (this.cloudSession == null)
@@ -754,7 +751,7 @@ namespace AutomationWorkshopServiceNet
                 }
                 
                 var transferModeWinScp = BririlixTransferModeToWinScpMode(transferMode);
-                var transferOptions = TrasnferOptionsForUploadAndDownload(limitSpeed,
+                var transferOptions = TransferOptionsForUploadAndDownload(limitSpeed,
                     speedLimitKB,
                     preserveDate,
                     transferModeWinScp);
@@ -770,13 +767,13 @@ namespace AutomationWorkshopServiceNet
                 {
                     foreach (WinSCP.TransferEventArgs tea in tor.Transfers)
                     {
-                        this.ReportFileTransferred((int)1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "");
+                        this.ReportFileTransferred(1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "");
                     }
                 }
 
                 if (!tor.IsSuccess)
                 {
-                    result = 0;
+                    result = Globals.intError;
                     if (tor.Failures.Count() > 0)
                     {
                         errorText = tor.Failures[0].Message;
@@ -786,12 +783,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;
@@ -802,14 +799,14 @@ namespace AutomationWorkshopServiceNet
             ref string errorText,
             string localFile,
             string remoteFile,
-            bool deleteAfterUpload,
+            bool deleteAfterDownload,
             bool limitSpeed,
             int speedLimitKB,
             int transferMode,
             bool overwrite,
             bool preserveDate)
         {
-            result = 1;
+            result = Globals.intSuccess;
             
             try
             {
@@ -821,7 +818,7 @@ namespace AutomationWorkshopServiceNet
                     return 777;
 
                 var transferModeWinScp = BririlixTransferModeToWinScpMode(transferMode);
-                var transferOptions = TrasnferOptionsForUploadAndDownload(limitSpeed,
+                var transferOptions = TransferOptionsForUploadAndDownload(limitSpeed,
                     speedLimitKB,
                     preserveDate,
                     transferModeWinScp);
@@ -830,20 +827,20 @@ namespace AutomationWorkshopServiceNet
                 WinSCP.TransferOperationResult tor = cloudSession.GetFiles(
                         FixS3PathNaming(remoteFile),
                         localFile,
-                        deleteAfterUpload,
+                        deleteAfterDownload,
                         transferOptions);
 
                 if (tor.IsSuccess)
                 {
                     foreach (WinSCP.TransferEventArgs tea in tor.Transfers)
                     {
-                        this.ReportFileTransferred((int)1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "");
+                        this.ReportFileTransferred(1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "");
                     }
                 }
 
                 if (!tor.IsSuccess)
                 {
-                    result = 0;
+                    result = Globals.intError;
                     if (tor.Failures.Count() > 0)
                     {
                         errorText = tor.Failures[0].Message;
@@ -853,12 +850,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
 
@@ -875,9 +872,9 @@ namespace AutomationWorkshopServiceNet
 
         private void SendOutputDataCustom(string data, string more)
         {
-            CppCallbackFromWINSCP_OuputData f;
-            f = (CppCallbackFromWINSCP_OuputData)Marshal.GetDelegateForFunctionPointer(callbackOutputData, typeof(
-                CppCallbackFromWINSCP_OuputData));
+            CppCallbackFromWINSCP_OutputData f;
+            f = (CppCallbackFromWINSCP_OutputData)Marshal.GetDelegateForFunctionPointer(callbackOutputData, typeof(
+                CppCallbackFromWINSCP_OutputData));
             f(pTaskStateForCallback, PreventNullString(data), PreventNullString(more));
         }
 
@@ -903,7 +900,7 @@ namespace AutomationWorkshopServiceNet
 
             ShowDebugData("A: ", e.Data);
 
-            if ((this.callbackOutputData != (IntPtr)0) && this.pTaskStateForCallback != (IntPtr)0)
+            if ((this.callbackOutputData != IntPtr.Zero) && this.pTaskStateForCallback != IntPtr.Zero)
             {
                 this.SendOutputDataCustom(e.Data, "");
             }
@@ -917,7 +914,7 @@ namespace AutomationWorkshopServiceNet
         {
             ShowDebugData("B: ", PreventNullString(e.FileName));
 
-            if ((this.callbackProgress != (IntPtr)0) && this.pTaskStateForCallback != (IntPtr)0)
+            if ((this.callbackProgress != IntPtr.Zero) && this.pTaskStateForCallback != IntPtr.Zero)
             {
                 CppCallbackFromWINSCP_Progress f;
                 f = (CppCallbackFromWINSCP_Progress)Marshal.GetDelegateForFunctionPointer(this.callbackProgress, typeof(CppCallbackFromWINSCP_Progress));
@@ -927,7 +924,7 @@ namespace AutomationWorkshopServiceNet
                     (int)(e.OverallProgress * 10000),
                     (int)e.CPS,
                     "");
-                if (itemToCancel == (int)1)
+                if (itemToCancel == 1)
                 {
                     e.Cancel = true;
                 }
@@ -936,7 +933,7 @@ namespace AutomationWorkshopServiceNet
 
         private void ReportFileTransferred(int success, FileCallbackType fileCallbackType, string filename, string error, string destination, string more)
         {
-            if (this.callbackFile != (IntPtr)0 && this.pTaskStateForCallback != (IntPtr)0)
+            if (this.callbackFile != IntPtr.Zero && this.pTaskStateForCallback != IntPtr.Zero)
             {
                 CppCallbackFromWINSCP_File f;
                 f = (CppCallbackFromWINSCP_File)Marshal.GetDelegateForFunctionPointer(this.callbackFile, typeof(CppCallbackFromWINSCP_File));
@@ -956,49 +953,49 @@ namespace AutomationWorkshopServiceNet
 
             if (e.Error == null)
             {
-                this.ReportFileTransferred((int)1, FileCallbackType.FileErrorOrSuccess, e.FileName, "", e.Destination, "");
+                this.ReportFileTransferred(1, FileCallbackType.FileErrorOrSuccess, e.FileName, "", e.Destination, "");
             }
             else
             {
-                this.ReportFileTransferred((int)0, FileCallbackType.FileErrorOrSuccess, e.FileName, e.Error.Message, e.Destination, "");
+                this.ReportFileTransferred(0, FileCallbackType.FileErrorOrSuccess, e.FileName, e.Error.Message, e.Destination, "");
             }
 
             if (e.Chmod != null)
             {
                 if (e.Chmod.Error == null)
                 {
-                    this.ReportFileTransferred((int)1, FileCallbackType.Chmod, e.FileName, "", e.Destination, e.Chmod.FilePermissions.Octal);
+                    this.ReportFileTransferred(1, FileCallbackType.Chmod, e.FileName, "", e.Destination, e.Chmod.FilePermissions.Octal);
                 }
                 else
                 {
-                    this.ReportFileTransferred((int)0, FileCallbackType.Chmod, e.FileName, "", e.Destination, e.Chmod.Error.Message);
+                    this.ReportFileTransferred(0, FileCallbackType.Chmod, e.FileName, "", e.Destination, e.Chmod.Error.Message);
                 }
             }
             else
             {
-                this.ReportFileTransferred((int)1, FileCallbackType.NoChmod, e.FileName, "", e.Destination, "");
+                this.ReportFileTransferred(1, FileCallbackType.NoChmod, e.FileName, "", e.Destination, "");
             }
 
             if (e.Touch != null)
             {
                 if (e.Touch.Error == null)
                 {
-                    this.ReportFileTransferred((int)1, FileCallbackType.Touch, e.FileName, "", e.Destination, e.Touch.LastWriteTime.ToString("G"));
+                    this.ReportFileTransferred(1, FileCallbackType.Touch, e.FileName, "", e.Destination, e.Touch.LastWriteTime.ToString("G"));
                 }
                 else
                 {
-                    this.ReportFileTransferred((int)0, FileCallbackType.Touch, e.FileName, "", e.Destination, e.Touch.Error.Message);
+                    this.ReportFileTransferred(0, FileCallbackType.Touch, e.FileName, "", e.Destination, e.Touch.Error.Message);
                 }
             }
             else
             {
-                this.ReportFileTransferred((int)1, FileCallbackType.NoTouch, e.FileName, "", e.Destination, "");
+                this.ReportFileTransferred(1, FileCallbackType.NoTouch, e.FileName, "", e.Destination, "");
             }
         }
 
         public int MoveOrRenameFile(ref int result, ref string errorText, string file, string destination)
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (this.cloudSession == null)
@@ -1012,12 +1009,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;
@@ -1025,7 +1022,7 @@ namespace AutomationWorkshopServiceNet
 
         public int CreateRemoteDirectory(ref int result, ref string errorText, string directory)
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (this.cloudSession == null)
@@ -1036,12 +1033,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;
@@ -1049,7 +1046,7 @@ namespace AutomationWorkshopServiceNet
 
         public int RemoveRemoteFile(ref int result, ref string errorText, string file)
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (this.cloudSession == null)
@@ -1059,7 +1056,7 @@ namespace AutomationWorkshopServiceNet
 
                 if (!ror.IsSuccess)
                 {
-                    result = 0;
+                    result = Globals.intError;
                     if (ror.Failures.Count() > 0)
                     {
                         errorText = ror.Failures[0].Message;
@@ -1075,12 +1072,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using System.Drawing.Printing;
-using System.Security;
 using System.IO;
 
 namespace AutomationWorkshopServiceNet
@@ -32,7 +29,7 @@ namespace AutomationWorkshopServiceNet
 
         public int CloseConnection(ref int result, ref string errorText, bool gracefulDisconnect)
         {
-            result = 1;
+            result = Globals.intSuccess;
             if (this.cloudSession != null)
             {
                 try
@@ -48,7 +45,7 @@ namespace AutomationWorkshopServiceNet
                 }
                 catch (Exception e)
                 {
-                    result = 0;
+                    result = Globals.intError;
                     errorText = e.Message;
                     // the session may be gone already: release what is left of it
                     try
@@ -74,14 +71,14 @@ namespace AutomationWorkshopServiceNet
 
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        public delegate void CppCallbackFromWINSCP_OuputData(IntPtr pTaskState, [MarshalAs(UnmanagedType.LPWStr)] string data, [MarshalAs(UnmanagedType.LPWStr)] string more);
+        public delegate void CppCallbackFromWINSCP_OutputData(IntPtr pTaskState, [MarshalAs(UnmanagedType.LPWStr)] string data, [MarshalAs(UnmanagedType.LPWStr)] string more);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate int CppCallbackFromWINSCP_Progress(
             IntPtr pTaskState,
             [MarshalAs(UnmanagedType.LPWStr)] string filename,
             int fileProgress,
-            int overalProgress,
+            int overallProgress,
             int CPS,
             [MarshalAs(UnmanagedType.LPWStr)] string more);
 
@@ -106,7 +103,7 @@ namespace AutomationWorkshopServiceNet
             ref string owner,
             ref string group)
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (this.cloudSession == null)
@@ -161,12 +158,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;
@@ -174,7 +171,7 @@ namespace AutomationWorkshopServiceNet
 
         public int RemoteCommand(ref int result, ref string errorText, string command, ref string outStd, ref string outErr, ref long exitCode)
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (command.EndsWith(";"))
@@ -191,12 +188,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;
@@ -223,20 +220,20 @@ namespace AutomationWorkshopServiceNet
             ref string lastModifiedDates
             )
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (this.cloudSession == null)
                     throw new Exception(CAutomationWorkshopFTP.ConnectionNotFoundError);
 
-                StringBuilder text1 = new StringBuilder();
-                StringBuilder text2 = new StringBuilder();
-                StringBuilder text3 = new StringBuilder();
-                StringBuilder text4 = new StringBuilder();
-                StringBuilder text5 = new StringBuilder();
-                StringBuilder text6 = new StringBuilder();
-                StringBuilder text7 = new StringBuilder();
-                StringBuilder text8 = new StringBuilder();
+                StringBuilder filenamesText = new StringBuilder();
+                StringBuilder ownersText = new StringBuilder();
+                StringBuilder groupsText = new StringBuilder();
+                StringBuilder sizesText = new StringBuilder();
+                StringBuilder fileTypesText = new StringBuilder();
+                StringBuilder permissionsText = new StringBuilder();
+                StringBuilder permissionsOctalText = new StringBuilder();
+                StringBuilder lastModifiedDatesText = new StringBuilder();
 
                 WinSCP.RemoteDirectoryInfo dirInfo = cloudSession.ListDirectory(path);
                 bool skipSeparator = true;
@@ -249,45 +246,45 @@ namespace AutomationWorkshopServiceNet
                     }
                     else
                     {
-                        AppendListDirItem(text1, fileInfo.Name, skipSeparator);
-                        AppendListDirItem(text2, fileInfo.Owner, skipSeparator);
-                        AppendListDirItem(text3, fileInfo.Group, skipSeparator);
-                        AppendListDirItem(text4, fileInfo.Length.ToString(), skipSeparator);
-                        AppendListDirItem(text5, fileInfo.FileType.ToString(), skipSeparator);
+                        AppendListDirItem(filenamesText, fileInfo.Name, skipSeparator);
+                        AppendListDirItem(ownersText, fileInfo.Owner, skipSeparator);
+                        AppendListDirItem(groupsText, fileInfo.Group, skipSeparator);
+                        AppendListDirItem(sizesText, fileInfo.Length.ToString(), skipSeparator);
+                        AppendListDirItem(fileTypesText, fileInfo.FileType.ToString(), skipSeparator);
 
                         if (fileInfo.FilePermissions != null)
                         {
-                            AppendListDirItem(text6, fileInfo.FilePermissions.Text, skipSeparator);
-                            AppendListDirItem(text7, fileInfo.FilePermissions.Octal, skipSeparator);
+                            AppendListDirItem(permissionsText, fileInfo.FilePermissions.Text, skipSeparator);
+                            AppendListDirItem(permissionsOctalText, fileInfo.FilePermissions.Octal, skipSeparator);
                         }
                         else
                         {
-                            AppendListDirItem(text6, "", skipSeparator);
-                            AppendListDirItem(text7, "", skipSeparator);
+                            AppendListDirItem(permissionsText, "", skipSeparator);
+                            AppendListDirItem(permissionsOctalText, "", skipSeparator);
                         }
-                        AppendListDirItem(text8, fileInfo.LastWriteTime.ToString("yyyy-MM-dd-HH-mm-ss"), skipSeparator);
+                        AppendListDirItem(lastModifiedDatesText, fileInfo.LastWriteTime.ToString("yyyy-MM-dd-HH-mm-ss"), skipSeparator);
                         skipSeparator = false;
                     }
                 }
 
-                filenames = text1.ToString();
-                owners = text2.ToString();
-                groups = text3.ToString();
-                sizes = text4.ToString();
-                fileTypes = text5.ToString();
-                permissions = text6.ToString();
-                permissionsOctal = text7.ToString();
-                lastModifiedDates = text8.ToString();
+                filenames = filenamesText.ToString();
+                owners = ownersText.ToString();
+                groups = groupsText.ToString();
+                sizes = sizesText.ToString();
+                fileTypes = fileTypesText.ToString();
+                permissions = permissionsText.ToString();
+                permissionsOctal = permissionsOctalText.ToString();
+                lastModifiedDates = lastModifiedDatesText.ToString();
             }
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;
@@ -345,7 +342,7 @@ namespace AutomationWorkshopServiceNet
             int syncDirection,
             int syncCriteria)
         {
-            result = 1;
+            result = Globals.intSuccess;
             try
             {
                 if (setPermissions == true)
@@ -362,7 +359,7 @@ namespace AutomationWorkshopServiceNet
                     throw new Exception(CAutomationWorkshopFTP.ConnectionNotFoundError);
 
                 var transferModeWinScp = BririlixTransferModeToWinScpMode(transferMode);
-                var transferOptions = TrasnferOptionsForUploadAndDownload(limitSpeed,
+                var transferOptions = TransferOptionsForUploadAndDownload(limitSpeed,
                     speedLimitKB,
                     preserveDate,
                     transferModeWinScp);
@@ -390,21 +387,21 @@ namespace AutomationWorkshopServiceNet
                 {
                     foreach (WinSCP.TransferEventArgs tea in sr.Downloads)
                     {
-                        this.ReportFileTransferred((int)1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "D");
+                        this.ReportFileTransferred(1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "D");
                     }
                     foreach (WinSCP.TransferEventArgs tea in sr.Uploads)
                     {
-                        this.ReportFileTransferred((int)1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "U");
+                        this.ReportFileTransferred(1, FileCallbackType.VariableAdd, tea.FileName, "", tea.Destination, "U");
                     }
                     foreach (WinSCP.RemovalEventArgs tea in sr.Removals)
                     {
-                        this.ReportFileTransferred((int)1, FileCallbackType.VariableAdd, tea.FileName, "", "", "R");
+                        this.ReportFileTransferred(1, FileCallbackType.VariableAdd, tea.FileName, "", "", "R");
                     }
                 }
 
                 if (!sr.IsSuccess)
                 {
-                    result = 0;
+                    result = Globals.intError;
                     if (sr.Failures.Count() > 0)
                     {
                         errorText = sr.Failures[0].Message;
@@ -414,12 +411,12 @@ namespace AutomationWorkshopServiceNet
             catch (TimeoutException e)
             {
                 this.connectionTimeout = true;
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             catch (Exception e)
             {
-                result = 0;
+                result = Globals.intError;
                 errorText = e.Message;
             }
             return 777;
