@@ -48,7 +48,7 @@ namespace AutomationWorkshopServiceNet
 			bool updateMode = false;
 			try
 			{
-				switch ((ArchiveType)archiveType)
+				switch (archiveType)
 				{
 					case ArchiveType.Zip:
 						CompressZip(fileListToZip, pathListInZip, folderListToZip, listSeparator, archiveFile, compressionLevel, encryptionType, password, unicode, zip64, volumeSplit, ref volumeSize, tempFolder, ref updateMode);
@@ -286,7 +286,7 @@ namespace AutomationWorkshopServiceNet
 		public int GetInfo(ref int result, ref string errorText, string archiveFile, ref string listOfFiles, ref long numberOfFiles_p, ref long compressedSize_p, ref long uncompressedSize_p, int archiveType_p)
 		{
 			result = Globals.intSuccess;
-			List<string> l = new List<string>();
+			List<string> names = new List<string>();
 			long numberOfFiles = 0;
 			long compressedSize = 0;
 			long uncompressedSize = 0;
@@ -303,7 +303,7 @@ namespace AutomationWorkshopServiceNet
 								numberOfFiles++;
 								compressedSize += ent.CompressedSize;
 								uncompressedSize += ent.UncompressedSize;
-								l.Add(ent.FileName.Replace('/', '\\'));
+								names.Add(ent.FileName.Replace('/', '\\'));
 							}
 						}
 						break;
@@ -322,7 +322,7 @@ namespace AutomationWorkshopServiceNet
 						foreach (Ionic.Tar.TarEntry item in Ionic.Tar.ListOrExtract(tarFile, string.Empty, false, new Ionic.Tar.Options()))
 						{ 
 							numberOfFiles++;
-							l.Add(item.Name.Replace('/', '\\'));
+							names.Add(item.Name.Replace('/', '\\'));
 						}
 						compressedSize = -1;
 						uncompressedSize = -1;
@@ -335,7 +335,7 @@ namespace AutomationWorkshopServiceNet
 						numberOfFiles = 1;
 						compressedSize = -1;
 						uncompressedSize = -1;
-						l.Add(GetGzOrBz2Filename(archiveFile, archiveType == ArchiveType.Gz ? ".gz" : ".bz2"));
+						names.Add(GetGzOrBz2Filename(archiveFile, archiveType == ArchiveType.Gz ? ".gz" : ".bz2"));
 						break;
 					case ArchiveType.Auto:
 						break;
@@ -349,7 +349,7 @@ namespace AutomationWorkshopServiceNet
 			numberOfFiles_p = numberOfFiles;
 			compressedSize_p = compressedSize;
 			uncompressedSize_p = uncompressedSize;
-			listOfFiles = string.Join("|", l.ToArray());
+			listOfFiles = string.Join("|", names.ToArray());
 			return 777;
 		}
 
@@ -506,13 +506,13 @@ namespace AutomationWorkshopServiceNet
 							skipped = true;
 						}
 
-						int extrR = Ionic.Tar.MyExtract_SkipOrExtract(tarStorage, ref filenameTar, ref skipped, ref isFolder);
+						int filesLeft = Ionic.Tar.MyExtract_SkipOrExtract(tarStorage, ref filenameTar, ref skipped, ref isFolder);
 
 						if (filenameTar != null)
 						{
 							errorText = filenameTar.Replace('/', '\\');
 						}
-						return extrR;
+						return filesLeft;
 					case ArchiveType.Gz:
 					case ArchiveType.Bz2:
 						if (File.Exists(errorText = destinationFolder + gzOrBz2Filename) && !this.replaceExistingFiles)
@@ -711,8 +711,7 @@ namespace AutomationWorkshopServiceNet
 
 		private string MyGetTemporaryFileName(string destinationFolder)
 		{
-			const int l = 100;
-			int loopProtector = l;
+			int loopProtector = 100;
 			string temporaryFilename;
 			do
 			{
