@@ -22,10 +22,10 @@ namespace Manager.Analytics
             previousVisit = MyRegistry.ReadOptionGlobal("TCpv", GetVisitTime());
             currentVisit = GetVisitTime();
 
-            bool oldIgnoreErrors = MyRegistry.temporarlyDisableErrors;
+            bool oldIgnoreErrors = MyRegistry.temporarilyDisableErrors;
             try // avoid timeouts in case they can't write to the registry
             {
-                MyRegistry.temporarlyDisableErrors = true;
+                MyRegistry.temporarilyDisableErrors = true;
 
                 MyRegistry.WriteOptionGlobal("TCfv", firstVisit);
                 MyRegistry.WriteOptionGlobal("TCcs", sessionCount += 1);
@@ -34,7 +34,7 @@ namespace Manager.Analytics
             }
             finally
             {
-                MyRegistry.temporarlyDisableErrors = oldIgnoreErrors;
+                MyRegistry.temporarilyDisableErrors = oldIgnoreErrors;
             }
 
             sessionId = new Random().Next(100000000, 999999999).ToString(CultureInfo.InvariantCulture);

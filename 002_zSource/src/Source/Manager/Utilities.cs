@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Manager
 {
-    public static class u
+    public static class Utilities
     {
         public static string IntToString(int i)
         {

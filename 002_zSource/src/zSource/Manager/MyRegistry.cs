@@ -7,19 +7,19 @@ namespace Manager
 {
     static class MyRegistry
     {
-        public static bool temporarlyDisableErrors = false;
+        public static bool temporarilyDisableErrors = false;
 
         static void WriteOption_LocalRegistry(string name, string value, string subKey_p, bool currentUser)
         {
-            string regFolder2 = @"Software\bririlix software\Automation Workshop";
+            string keyPath = @"Software\bririlix software\Automation Workshop";
             if (subKey_p.Length > 0)
-                regFolder2 += @"\" + subKey_p;
+                keyPath += @"\" + subKey_p;
 
             RegistryKey rkOutput;
             if (currentUser)
-                rkOutput = Registry.CurrentUser.CreateSubKey(regFolder2);
+                rkOutput = Registry.CurrentUser.CreateSubKey(keyPath);
             else
-                rkOutput = Registry.LocalMachine.CreateSubKey(regFolder2);
+                rkOutput = Registry.LocalMachine.CreateSubKey(keyPath);
             using (rkOutput)
             {
                 rkOutput.SetValue(name, value, RegistryValueKind.String);
@@ -119,15 +119,15 @@ namespace Manager
         {
             try
             {
-                string regFolder2 = @"Software\bririlix software\Automation Workshop";
+                string keyPath = @"Software\bririlix software\Automation Workshop";
                 if (subKey_p.Length > 0)
-                    regFolder2 += @"\" + subKey_p;
+                    keyPath += @"\" + subKey_p;
 
                 RegistryKey rkOutput;
                 if (currentUser)
-                    rkOutput = Registry.CurrentUser.OpenSubKey(regFolder2);
+                    rkOutput = Registry.CurrentUser.OpenSubKey(keyPath);
                 else
-                    rkOutput = Registry.LocalMachine.OpenSubKey(regFolder2);
+                    rkOutput = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (rkOutput == null)
                     return defaultValue;
                 using (rkOutput)
@@ -168,15 +168,15 @@ namespace Manager
 
         static void WriteOption_LocalRegistry(string name, bool value, string subKey_p, bool currentUser)
         {
-            string regFolder2 = @"Software\bririlix software\Automation Workshop";
+            string keyPath = @"Software\bririlix software\Automation Workshop";
             if (subKey_p.Length > 0)
-                regFolder2 += @"\" + subKey_p;
+                keyPath += @"\" + subKey_p;
 
             RegistryKey rkOutput;
             if (currentUser)
-                rkOutput = Registry.CurrentUser.CreateSubKey(regFolder2);
+                rkOutput = Registry.CurrentUser.CreateSubKey(keyPath);
             else
-                rkOutput = Registry.LocalMachine.CreateSubKey(regFolder2);
+                rkOutput = Registry.LocalMachine.CreateSubKey(keyPath);
             using (rkOutput)
             {
                 rkOutput.SetValue(name, value ? 1 : 0, RegistryValueKind.DWord);
@@ -204,15 +204,15 @@ namespace Manager
         {
             try
             {
-                string regFolder2 = @"Software\bririlix software\Automation Workshop";
+                string keyPath = @"Software\bririlix software\Automation Workshop";
                 if (subKey_p.Length > 0)
-                    regFolder2 += @"\" + subKey_p;
+                    keyPath += @"\" + subKey_p;
 
                 RegistryKey rkOutput;
                 if (currentUser)
-                    rkOutput = Registry.CurrentUser.OpenSubKey(regFolder2);
+                    rkOutput = Registry.CurrentUser.OpenSubKey(keyPath);
                 else
-                    rkOutput = Registry.LocalMachine.OpenSubKey(regFolder2);
+                    rkOutput = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (rkOutput == null)
                     return defaultValue;
                 using (rkOutput)
@@ -247,15 +247,15 @@ namespace Manager
 
         static void WriteOption_LocalRegistry(string name, int value, string subKey_p, bool currentUser)
         {
-            string regFolder2 = @"Software\bririlix software\Automation Workshop";
+            string keyPath = @"Software\bririlix software\Automation Workshop";
             if (subKey_p.Length > 0)
-                regFolder2 += @"\" + subKey_p;
+                keyPath += @"\" + subKey_p;
 
             RegistryKey rkOutput;
             if (currentUser)
-                rkOutput = Registry.CurrentUser.CreateSubKey(regFolder2);
+                rkOutput = Registry.CurrentUser.CreateSubKey(keyPath);
             else
-                rkOutput = Registry.LocalMachine.CreateSubKey(regFolder2);
+                rkOutput = Registry.LocalMachine.CreateSubKey(keyPath);
             using (rkOutput)
             {
                 rkOutput.SetValue(name, value, RegistryValueKind.DWord);
@@ -276,15 +276,15 @@ namespace Manager
         }
         static void DeleteOption_LocalRegistry(string name, string subKey_p, bool currentUser)
         {
-            string regFolder2 = @"Software\bririlix software\Automation Workshop";
+            string keyPath = @"Software\bririlix software\Automation Workshop";
             if (subKey_p.Length > 0)
-                regFolder2 += @"\" + subKey_p;
+                keyPath += @"\" + subKey_p;
 
             RegistryKey rkOutput;
             if (currentUser)
-                rkOutput = Registry.CurrentUser.CreateSubKey(regFolder2);
+                rkOutput = Registry.CurrentUser.CreateSubKey(keyPath);
             else
-                rkOutput = Registry.LocalMachine.CreateSubKey(regFolder2);
+                rkOutput = Registry.LocalMachine.CreateSubKey(keyPath);
             using (rkOutput)
             {
                 rkOutput.DeleteValue(name, false);
@@ -320,15 +320,15 @@ namespace Manager
         {
             try
             {
-                string regFolder2 = @"Software\bririlix software\Automation Workshop";
+                string keyPath = @"Software\bririlix software\Automation Workshop";
                 if (subKey_p.Length > 0)
-                    regFolder2 += @"\" + subKey_p;
+                    keyPath += @"\" + subKey_p;
 
                 RegistryKey rkOutput;
                 if (currentUser)
-                    rkOutput = Registry.CurrentUser.OpenSubKey(regFolder2);
+                    rkOutput = Registry.CurrentUser.OpenSubKey(keyPath);
                 else
-                    rkOutput = Registry.LocalMachine.OpenSubKey(regFolder2);
+                    rkOutput = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (rkOutput == null)
                     return defaultValue;
                 using (rkOutput)
@@ -360,12 +360,12 @@ namespace Manager
         {
             try
             {
-                string regFolder2 = @"Software\bririlix software\Automation Workshop";
-                regFolder2 += @"\Settings";
+                string keyPath = @"Software\bririlix software\Automation Workshop";
+                keyPath += @"\Settings";
 
                 RegistryKey rkOutput;
 
-                rkOutput = Registry.CurrentUser.OpenSubKey(regFolder2, true);
+                rkOutput = Registry.CurrentUser.OpenSubKey(keyPath, true);
 
                 if (rkOutput == null)
                     return;
@@ -388,15 +388,15 @@ namespace Manager
 
         static void WriteOption_LocalRegistry(string name, byte[] value, string subKey_p, bool currentUser)
         {
-            string regFolder2 = @"Software\bririlix software\Automation Workshop";
+            string keyPath = @"Software\bririlix software\Automation Workshop";
             if (subKey_p.Length > 0)
-                regFolder2 += @"\" + subKey_p;
+                keyPath += @"\" + subKey_p;
 
             RegistryKey rkOutput;
             if (currentUser)
-                rkOutput = Registry.CurrentUser.CreateSubKey(regFolder2);
+                rkOutput = Registry.CurrentUser.CreateSubKey(keyPath);
             else
-                rkOutput = Registry.LocalMachine.CreateSubKey(regFolder2);
+                rkOutput = Registry.LocalMachine.CreateSubKey(keyPath);
             using (rkOutput)
             {
                 rkOutput.SetValue(name, value, RegistryValueKind.Binary);
@@ -429,15 +429,15 @@ namespace Manager
         {
             try
             {
-                string regFolder2 = @"Software\bririlix software\Automation Workshop";
+                string keyPath = @"Software\bririlix software\Automation Workshop";
                 if (subKey_p.Length > 0)
-                    regFolder2 += @"\" + subKey_p;
+                    keyPath += @"\" + subKey_p;
 
                 RegistryKey rkOutput;
                 if (currentUser)
-                    rkOutput = Registry.CurrentUser.OpenSubKey(regFolder2);
+                    rkOutput = Registry.CurrentUser.OpenSubKey(keyPath);
                 else
-                    rkOutput = Registry.LocalMachine.OpenSubKey(regFolder2);
+                    rkOutput = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (rkOutput == null)
                     return defaultValue;
                 using (rkOutput)
@@ -522,15 +522,15 @@ namespace Manager
         {
             try
             {
-                string regFolder2 = @"Software\bririlix software\Automation Workshop";
+                string keyPath = @"Software\bririlix software\Automation Workshop";
                 if (subKey_p.Length > 0)
-                    regFolder2 += @"\" + subKey_p;
+                    keyPath += @"\" + subKey_p;
 
                 RegistryKey rkOutput;
                 if (currentUser)
-                    rkOutput = Registry.CurrentUser.OpenSubKey(regFolder2);
+                    rkOutput = Registry.CurrentUser.OpenSubKey(keyPath);
                 else
-                    rkOutput = Registry.LocalMachine.OpenSubKey(regFolder2);
+                    rkOutput = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (rkOutput == null)
                     return new string[] { };
                 using (rkOutput)
@@ -547,10 +547,10 @@ namespace Manager
             List<string> list = new List<string>();
             // note: registryPath can be empty string ""
 
-            string regFolder2 = @"Software\bririlix software\Automation Workshop";
+            string keyPath = @"Software\bririlix software\Automation Workshop";
             if (registryPath.Length > 0)
-                regFolder2 += @"\" + registryPath;
-            registryPath = regFolder2;
+                keyPath += @"\" + registryPath;
+            registryPath = keyPath;
 
             try
             {
@@ -567,12 +567,12 @@ namespace Manager
 
         public static bool DeleteRegistryKeyGlobal(string registryPath)
         {
-            string regFolder2 = @"Software\bririlix software\Automation Workshop";
+            string keyPath = @"Software\bririlix software\Automation Workshop";
             if (registryPath.Length > 0)
-                regFolder2 += @"\" + registryPath;
+                keyPath += @"\" + registryPath;
             else // don't allow deleting the whole product key
                 return false;
-            registryPath = regFolder2;
+            registryPath = keyPath;
 
             return DeleteRegistryKeyGlobal_LocalRegistry(registryPath);
         }
