@@ -24,7 +24,7 @@ namespace AutomationWorkshopServiceNet
 			ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 			if (Manager.Globals.IsTls13Supported())
 			{
-				ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288;
+				ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
 			}
 		}
 

@@ -485,7 +485,7 @@ namespace Manager
 		{
 			foreach (SecurityProtocolType item in Enum.GetValues(typeof(SecurityProtocolType)))
 			{
-				if (item.GetHashCode() == 12288)
+				if (item == SecurityProtocolType.Tls13)
 					return true;
 			}
 			return false;
