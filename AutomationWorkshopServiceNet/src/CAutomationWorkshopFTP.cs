@@ -561,12 +561,12 @@ namespace AutomationWorkshopServiceNet
                         if (parts.Length >= 1)
                         {
                             var last = parts.Last();
-                            var n = last;
+                            var unpadded = last;
                             if (!last.Contains(":"))
                             {
                                 while (last.Length % 4 != 0)
                                     last += "=";
-                                if (last != n && System.Convert.ToBase64String(System.Convert.FromBase64String(last)) == last)
+                                if (last != unpadded && System.Convert.ToBase64String(System.Convert.FromBase64String(last)) == last)
                                 {
                                     parts[parts.Length - 1] = last;
                                     fingerPrint = String.Join(" ", parts);

@@ -8,12 +8,12 @@ namespace AutomationWorkshopServiceNet.Analytics
 	[ComVisible(true)]
 	public class CAutomationWorkshopAnalytics : IAutomationWorkshopAnalytics
 	{
-		public int TrackPageView(ref int result, ref string errorText, string pageTitle, string pageUrl, string rs)
+		public int TrackPageView(ref int result, ref string errorText, string pageTitle, string pageUrl, string registrationStatus)
 		{
 			result = Globals.intSuccess;
 			try
 			{
-				Manager.Analytics.Tracker.TrackPageView(pageTitle, pageUrl, rs);
+				Manager.Analytics.Tracker.TrackPageView(pageTitle, pageUrl, registrationStatus);
 			}
 			catch (Exception ex)
 			{

@@ -7,6 +7,6 @@ namespace AutomationWorkshopServiceNet.Analytics
     [ComVisible(true)]
     public interface IAutomationWorkshopAnalytics
     {
-        Int32 TrackPageView(ref int result, ref string errorText, string pageTitle, string pageUrl, string rs);
+        Int32 TrackPageView(ref int result, ref string errorText, string pageTitle, string pageUrl, string registrationStatus);
     }
 }
