@@ -737,9 +737,12 @@ namespace AutomationWorkshopServiceNet
                 if (this.cloudSession == null)
                     throw new Exception(CAutomationWorkshopFTP.ConnectionNotFoundError);
 
-                string target = FixS3PathNaming(remoteFile.EndsWith("/") ? remoteFile + Path.GetFileName(localFile) : remoteFile);
-                if (!overwrite && File.Exists(localFile) && cloudSession.FileExists(target) && !cloudSession.GetFileInfo(target).IsDirectory)
-                    return 777;
+                if (!overwrite && File.Exists(localFile))
+                {
+                    string target = FixS3PathNaming(remoteFile.EndsWith("/") ? remoteFile + Path.GetFileName(localFile) : remoteFile);
+                    if (cloudSession.FileExists(target) && !cloudSession.GetFileInfo(target).IsDirectory)
+                        return 777;
+                }
 
                 WinSCP.FilePermissions filePerms = null;
 
